@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -77,6 +78,44 @@ namespace EvtaRia.Tests
             {
                 server.Kill();
             }
+        }
+
+        // Mono's installutil calls OnCommitted itself after Commit, as Mono's Installer.Commit is empty.
+        private class DrivenInstaller : ProjectInstaller
+        {
+            public void Run()
+            {
+                var savedState = new Hashtable();
+                Install(savedState);
+                Commit(savedState);
+                OnCommitted(savedState);
+            }
+        }
+
+        private static void Install()
+        {
+            using (var installer = new DrivenInstaller())
+                installer.Run();
+        }
+
+        [Fact]
+        public void InstallRegistersTheSourceAndSetsRecovery()
+        {
+            var scFolder = NewFolder();
+            var sc = Path.Combine(scFolder, "sc");
+            File.WriteAllText(sc, $"#!/bin/sh\necho \"$@\" > {sc}.args\n");
+            Process.Start("chmod", "+x " + sc).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", scFolder + ":" + Environment.GetEnvironmentVariable("PATH"));
+            EventLog.CreateEventSource("Stray", "cyletro-old");
+
+            Install();
+            Assert.Equal(Logging.LogName, EventLog.LogNameFromSourceName("EvtaRia.Service", "."));
+            Assert.True(EventLog.Exists(Logging.LogName));
+            Assert.False(EventLog.Exists("cyletro-old"));
+            Assert.Equal("failure EvtaRia reset= 0 actions= restart/1000\n", File.ReadAllText(sc + ".args"));
+
+            File.WriteAllText(sc, "#!/bin/sh\nexit 3\n");
+            Assert.Equal("sc failure setting process exited with code 3", Assert.Throws<InvalidOperationException>(() => Install()).Message);
         }
     }
 }
