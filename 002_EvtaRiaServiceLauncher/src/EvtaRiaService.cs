@@ -20,6 +20,8 @@ namespace EvtaRia.Service.Launcher
 
 		private bool _runProcedure;
 
+		private readonly object _procedureLock = new object();
+
 		private System.Timers.Timer _timer;
 
 		private System.ComponentModel.IContainer components;
@@ -57,14 +59,17 @@ namespace EvtaRia.Service.Launcher
 		{
 			// A request made during a run does not start a second run. It sets the flag so the
 			// loop launches once more.
-			if (_procedureIsRunning)
+			lock (_procedureLock)
 			{
-				_runProcedure = true;
-				return;
+				if (_procedureIsRunning)
+				{
+					_runProcedure = true;
+					return;
+				}
+				_procedureIsRunning = true;
 			}
 			try
 			{
-				_procedureIsRunning = true;
 				_runProcedure = true;
 				while (_runProcedure)
 				{

@@ -17,6 +17,7 @@ namespace ValleNo.AppUpdater
         private readonly string _runtimePath;
         private readonly string _manifestUrl;
         private readonly string _updateUrl;
+        private static readonly HttpClient _httpClient = new HttpClient();
 
         public Updater(string manifestPath, string runtimePath, string manifestUrl, string updateUrl)
         {
@@ -40,8 +41,7 @@ namespace ValleNo.AppUpdater
                     }
                 }
 
-                var httpClient = new HttpClient();
-                var serverManifest = JsonConvert.DeserializeObject<T>(await httpClient.GetStringAsync(_manifestUrl));
+                var serverManifest = JsonConvert.DeserializeObject<T>(await _httpClient.GetStringAsync(_manifestUrl));
 
                 var replace = currentManifest == null || currentManifest.BuildNumber < serverManifest.BuildNumber;
 
@@ -54,7 +54,7 @@ namespace ValleNo.AppUpdater
 
                     var localArchivePath = ResolveInside(_runtimePath, serverManifest.Archive);
 
-                    using (var inStream = await httpClient.GetStreamAsync($"{_updateUrl}{serverManifest.Archive}"))
+                    using (var inStream = await _httpClient.GetStreamAsync($"{_updateUrl}{serverManifest.Archive}"))
                     using (var outStream = File.Create(localArchivePath))
                     {
                         await inStream.CopyToAsync(outStream);
