@@ -1,5 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.Linq;
-using C = System;
+using System.Text;
 
 namespace EvtaRia.Shared.Launcher
 {
@@ -9,7 +11,7 @@ namespace EvtaRia.Shared.Launcher
         {
             // Any log whose display name starts with "cyletro" in any case, except LogName
             // itself, is deleted below.
-            var logs = C.Diagnostics.EventLog.GetEventLogs().Where(e =>
+            var logs = EventLog.GetEventLogs().Where(e =>
             {
                 try
                 {
@@ -17,7 +19,7 @@ namespace EvtaRia.Shared.Launcher
                     // such logs are kept.
                     return e.LogDisplayName != LogName && e.LogDisplayName.ToLower().StartsWith("cyletro");
                 }
-                catch (C.Exception)
+                catch (Exception)
                 {
                     return false;
                 }
@@ -25,35 +27,34 @@ namespace EvtaRia.Shared.Launcher
 
             foreach (var log in logs)
             {
-                C.Diagnostics.EventLog.Delete(log.LogDisplayName);
+                EventLog.Delete(log.LogDisplayName);
             }
 
             // Creating a source needs administrative rights, and a source registered under another
             // log is not moved to LogName.
-            if (!C.Diagnostics.EventLog.SourceExists(sourceName))
+            if (!EventLog.SourceExists(sourceName))
             {
-                C.Diagnostics.EventLog.CreateEventSource(sourceName, LogName);
+                EventLog.CreateEventSource(sourceName, LogName);
             }
         }
 
-        public static C.Diagnostics.EventLog MakeEventLog(string sourceName)
+        public static EventLog MakeEventLog(string sourceName)
         {
-            return 
-            Logging.MakeEventLog(sourceName, false);
+            return MakeEventLog(sourceName, false);
         }
 
         /// <summary>
         /// Passing skipInitialize as true leaves the other logs and the source registration
         /// untouched, for callers that cannot or need not change them.
         /// </summary>
-        public static C.Diagnostics.EventLog MakeEventLog(string sourceName, bool skipInitialize)
+        public static EventLog MakeEventLog(string sourceName, bool skipInitialize)
         {
             if (!skipInitialize)
             {
-                Logging.InitializeEventLog(sourceName);
+                InitializeEventLog(sourceName);
             }
 
-            return new C.Diagnostics.EventLog(LogName, C.Environment.MachineName, sourceName);
+            return new EventLog(LogName, Environment.MachineName, sourceName);
         }
 
         public static string LogName => "Cyletro";
@@ -62,13 +63,13 @@ namespace EvtaRia.Shared.Launcher
         /// All failures are swallowed, including a null ex or eventLog, so reporting an error never
         /// raises a new one.
         /// </summary>
-        public static void LogException(string executingAssembly, C.Exception ex, C.Diagnostics.EventLog eventLog)
+        public static void LogException(string executingAssembly, Exception ex, EventLog eventLog)
         {
             try
             {
-                var sb = new C.Text.StringBuilder();
+                var sb = new StringBuilder();
 
-                sb.AppendLine(string.Format("OCCOURED {0}", C.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")));
+                sb.AppendLine(string.Format("OCCOURED {0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")));
                 sb.AppendLine(string.Format("ASSEMBLY: {0}", executingAssembly));
 
                 if (ex.GetType() != null)
@@ -103,7 +104,7 @@ namespace EvtaRia.Shared.Launcher
                     innerException = innerException.InnerException;
                 }
 
-                eventLog.WriteEntry(sb.ToString(), C.Diagnostics.EventLogEntryType.Error);
+                eventLog.WriteEntry(sb.ToString(), EventLogEntryType.Error);
             }
             catch
             {
