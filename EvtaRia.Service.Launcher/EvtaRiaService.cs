@@ -94,18 +94,18 @@ namespace EvtaRia.Service.Launcher
 				// Exit code 1 lets the recovery action set by the installer restart the service.
 				Environment.Exit(1);
 			}
-			catch (AggregateException ex2)
+			catch (AggregateException ex)
 			{
-				Logging.LogException(Assembly.GetCallingAssembly().FullName, ex2, EventLog);
+				Logging.LogException(Assembly.GetCallingAssembly().FullName, ex, EventLog);
 				// Other aggregate failures are only logged, and the service keeps running.
-				if (ex2.InnerException is AppUpdateFailedException)
+				if (ex.InnerException is AppUpdateFailedException)
 				{
 					Environment.Exit(1);
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				Logging.LogException(Assembly.GetCallingAssembly().FullName, ex3, EventLog);
+				Logging.LogException(Assembly.GetCallingAssembly().FullName, ex, EventLog);
 			}
 			finally
 			{

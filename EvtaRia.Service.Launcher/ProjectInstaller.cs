@@ -34,7 +34,7 @@ namespace EvtaRia.Service.Launcher
 
 		private void SetRecoveryOptions()
 		{
-			int num;
+			int exitCode;
 			using (Process process = new Process())
 			{
 				ProcessStartInfo processStartInfo = new ProcessStartInfo();
@@ -46,12 +46,12 @@ namespace EvtaRia.Service.Launcher
 				process.StartInfo = processStartInfo;
 				process.Start();
 				process.WaitForExit();
-				num = process.ExitCode;
+				exitCode = process.ExitCode;
 			}
 			// A non-zero sc exit code is raised as an installer error instead of being ignored.
-			if (num != 0)
+			if (exitCode != 0)
 			{
-				throw new InvalidOperationException($"sc failure setting process exited with code {num}");
+				throw new InvalidOperationException($"sc failure setting process exited with code {exitCode}");
 			}
 		}
 
@@ -72,7 +72,7 @@ namespace EvtaRia.Service.Launcher
 			serviceProcessInstaller1.Password = null;
 			serviceProcessInstaller1.Username = null;
 			serviceInstaller1.ServiceName = "EvtaRia";
-			base.Installers.AddRange(new System.Configuration.Install.Installer[2] { serviceProcessInstaller1, serviceInstaller1 });
+			Installers.AddRange(new Installer[] { serviceProcessInstaller1, serviceInstaller1 });
 		}
 	}
 }
