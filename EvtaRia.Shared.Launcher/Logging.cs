@@ -75,9 +75,9 @@ namespace EvtaRia.Shared.Launcher
                 if (ex.GetType() != null)
                 { sb.AppendLine(string.Format("TYPE: {0}", ex.GetType().ToString())); }
                 if (ex.Message != null)
-                { sb.AppendLine(string.Format("MESSAGE {0}", ex.Message.ToString())); }
+                { sb.AppendLine(string.Format("MESSAGE {0}", ex.Message)); }
                 if (ex.StackTrace != null)
-                { sb.AppendLine(string.Format("STACKTRACE: {0}", ex.StackTrace.ToString())); }
+                { sb.AppendLine(string.Format("STACKTRACE: {0}", ex.StackTrace)); }
 
                 var innerException = ex.InnerException;
                 // Each inner exception gets its own section below a rule line, from outermost to
@@ -85,7 +85,7 @@ namespace EvtaRia.Shared.Launcher
                 while (innerException != null)
                 {
                     sb.AppendLine();
-                    sb.AppendLine(string.Format("----------------------------------------------------------------------------------------------------------"));
+                    sb.AppendLine("----------------------------------------------------------------------------------------------------------");
                     sb.AppendLine();
 
                     if (innerException.GetType() != null)
@@ -94,11 +94,11 @@ namespace EvtaRia.Shared.Launcher
                     }
                     if (innerException.Message != null)
                     {
-                        sb.AppendLine(string.Format("MESSAGE: {0}", innerException.Message.ToString()));
+                        sb.AppendLine(string.Format("MESSAGE: {0}", innerException.Message));
                     }
                     if (innerException.StackTrace != null)
                     {
-                        sb.AppendLine(string.Format("STACKTRACE: {0}", innerException.StackTrace.ToString()));
+                        sb.AppendLine(string.Format("STACKTRACE: {0}", innerException.StackTrace));
                     }
 
                     innerException = innerException.InnerException;
